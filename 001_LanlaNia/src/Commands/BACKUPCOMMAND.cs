@@ -26,7 +26,7 @@ internal class BackupCommand {
 		var (urlArg, userOption, passwordOption) = CommandUtilities.CreateUserPassOptions(settings);
 
 		// folder option
-		Option<string> folderOption = new(new[] { "-f", "--folder" }, 
+		Option<string> folderOption = new Option<string>(new[] { "-f", "--folder" }, 
 					getDefaultValue: () => settings.Folder,
 					description: "path to the folder to backup data to.").LegalFilePathsOnly();
 
@@ -128,7 +128,7 @@ internal class BackupCommand {
 				DateTime startTime = DateTime.UtcNow;
 
 				// execute the Backup operation
-				await Backup.ProcessAsync(settings, clean: true);
+				await Backup.ProcessAsync(settings, tryReadOldSchema: true);
 				DateTime endTime = DateTime.UtcNow;
 				if(settings.Verbose) {
 					if(progress.HasErrors) {

@@ -6,8 +6,11 @@ namespace LanlaNia.Commands;
 /// <summary>
 /// Progress reporting for command line operation
 /// </summary>
-internal class CommandProgress {
+internal class CommandProgress : IDisposable {
+	private readonly Progress progress;
+
 	public CommandProgress(Settings settings, bool forceNonVerbose = false) {
+		progress =				settings.Progress;
 		BreakOnFirstError =		settings.BreakOnFirstError;
 		// forceNonVerbose overrides the setting, so a caller can silence progress output while
 		// still tracking errors.
@@ -18,6 +21,17 @@ internal class CommandProgress {
 		settings.Progress.OnRecordProgress =	OnRecordProgress;
 		settings.Progress.OnMessage =			OnMessage;
 		settings.Progress.OnError =				OnError;
+	}
+
+	/// <summary>
+	/// Unhooks the callbacks that the constructor set on the settings' progress
+	/// </summary>
+	public void Dispose() {
+		progress.OnProgress =			null;
+		progress.OnTableProgress =		null;
+		progress.OnRecordProgress =		null;
+		progress.OnMessage =			null;
+		progress.OnError =				null;
 	}
 
 	public bool Verbose { get; private set; }

@@ -81,7 +81,7 @@ internal static class CommandUtilities {
 
 		// line break option
 		Option<LineBreak> lineBreakOption = new(new[] { "--linebreak" },
-					getDefaultValue: () => settings.CsvSettings.LineBreakForm,
+					getDefaultValue: () => (LineBreak)settings.CsvSettings.LineBreakForm,
 					description: "specifies line break for CSV files"
 		);
 
@@ -150,7 +150,7 @@ internal static class CommandUtilities {
 			? '\t'
 			: delimiter[0];
 		settings.CsvSettings.QuoteChar =	result.GetValueForOption(quoteOption);
-		settings.CsvSettings.LineBreakForm =	result.GetValueForOption(lineBreakOption);
+		settings.CsvSettings.LineBreakForm =	(LineBreakForm)result.GetValueForOption(lineBreakOption);
 		settings.CsvSettings.Encoding =		result.GetValueForOption(encodingOption);
 		// A null culture falls back to the culture of the current thread.
 		settings.Culture =					result.GetValueForOption(cultureOption) ?? CultureInfo.CurrentCulture;

@@ -319,8 +319,8 @@ class ExportCommand
                             {
                                 Name = ReplaceAggSuffix(noSuffixName, agg),
                                 Alias = column, 
-                                Type = agg == "COUNT" || baseColumn.Type == ColumnType.DataAggregation && (agg == "SUM" || agg == "AVG")
-                                    ? ColumnType.Number
+                                Type = agg == "COUNT" || baseColumn.Type == ColumnType.Checkbox && (agg == "SUM" || agg == "AVG")
+                                    ? ColumnType.Numeric
                                     : baseColumn.Type
                             });
                         }
@@ -331,7 +331,7 @@ class ExportCommand
                     {
                         // A view without its own column list exports the columns flagged for
                         // server display.
-                        tableColumns.AddRange(description.Columns.Where(c => c.DisplayOptions.HasFlag(DisplayOptions.Server)).Select(
+                        tableColumns.AddRange(description.Columns.Where(c => c.DisplayOptions?.HasFlag(DisplayOptions.Server) == true).Select(
                             tableColumn => new LanlaNia.REST.Table.Column(tableColumn) {Name = tableColumn.Name, Alias = tableColumn.Alias}));
                     }
                 }

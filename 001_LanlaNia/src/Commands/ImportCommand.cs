@@ -5,7 +5,8 @@ using System.CommandLine.Invocation;
 using System.Linq;
 using System.Threading.Tasks;
 using LanlaNia.BackupRestore;
-using LanlaNia.BackupRestore.Mapping;
+using Table = LanlaNia.BackupRestore.Mapping.Table;
+using Column = LanlaNia.BackupRestore.Mapping.Column;
 using LanlaNia.REST;
 
 namespace LanlaNia.Commands

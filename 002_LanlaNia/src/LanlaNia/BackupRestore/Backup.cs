@@ -362,7 +362,7 @@ namespace LanlaNia.BackupRestore {
 				}
 				// With skipRowIds set, the id field is left out and only the column values are
 				// written.
-				writer.WriteRecord(values, startOffset: skipRowIds ? 1 : 0, fieldCount: skipRowIds ? values.Length - 1 : values.Length);
+				writer.WriteRecord(values, skipRowIds ? 1 : 0, skipRowIds ? values.Length - 1 : values.Length);
 			}
 		}
 
@@ -525,6 +525,7 @@ namespace LanlaNia.BackupRestore {
 
 		[Flags]
 		public enum DebugFlags {
+			None = 0,
 			SkipFiles = 1
 		}
 	}

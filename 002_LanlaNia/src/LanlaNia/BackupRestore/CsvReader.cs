@@ -78,7 +78,7 @@ namespace LanlaNia.BackupRestore {
     /// <returns>The current record data.</returns>
     /// <remarks>The <see cref="Read"/> method must be called before calling this method.</remarks>
     public string[] GetRecord() {
-      string[] data= new string[values.Count];
+      string[] data= new string[count];
       for(int i= 0; i<data.Length; i++)
         data[i]= values[i].ToString();
       return data;

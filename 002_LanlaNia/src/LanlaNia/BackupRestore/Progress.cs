@@ -24,7 +24,7 @@ namespace LanlaNia.BackupRestore {
   public class Progress {
 
     /// <summary>Stage of the backup/restore operation.</summary>
-    public enum Stage { Application, Table, Record, Attachment };
+    public enum Stage { Application, Table, Record, Attachment, Initialization, Other, TableSchema };
 
     /// <summary>Event to be invoked in case of errors; the event is optional.</summary>
     public ErrorDelegate OnError;
@@ -83,7 +83,7 @@ namespace LanlaNia.BackupRestore {
     /// <param name="ofTable">Current table counter.</param>
     /// <param name="from">Current counter value.</param>
     /// <param name="to">Maximum counter value.</param>
-    public static void RecordProgress(this Progress po, int ofTable, int from, int to) {
+    public static void RecordProgress(this Progress po, int ofTable, int from, int to = 0) {
       if(po!=null) {
         po.OnRecordProgress?.Invoke(ofTable, from, to);
       }

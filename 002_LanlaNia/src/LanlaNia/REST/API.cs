@@ -171,16 +171,5 @@ public class API: IDisposable
     return '?';
   }
 }
-[JsonSerializable( typeof(Updated[]) )]
-[JsonSerializable( typeof(DataRecord[]) )]
-[JsonSerializable( typeof(User) )]
-[JsonSerializable( typeof(Database) )]
-[JsonSerializable( typeof(Table) )]
-[JsonSerializable( typeof(DatabaseTable[]) )]
-[JsonSerializable( typeof(Table.Column[]) )]
-[JsonSerializable( typeof(ColumnErrorStatus[]) )]
-[JsonSerializable( typeof(Table.View[]) )]
-[JsonSerializable( typeof(ErrorStatus) )]
-[JsonSerializable( typeof(UpsertStatus[]) )]
 // ReSharper disable once PartialTypeWithSinglePart
 internal partial class BackupRestoreJsonSerializerContext: JsonSerializerContext;

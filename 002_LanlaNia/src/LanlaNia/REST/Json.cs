@@ -69,6 +69,7 @@ namespace LanlaNia.REST
         DisplayBold = 2,
         DisplayNoWrap = 4,
         ShowGraphics = 8,
-        ShowInForm = 16
+        ShowInForm = 16,
+        Server = 32
     }
 }
