@@ -172,7 +172,7 @@ class Store
             default:
                 return text ?? value.GetRawText();
         }
-        throw new ServiceException(400, $"Value {value.GetRawText()} is not valid for a {column.Type} column", column.Name);
+        throw new ServiceException(400, $"Value {value.GetRawText()} is not a valid {column.Type} value", column.Name);
     }
 
     public static JsonNode? ToJson(Column column, object? value) => value switch

@@ -287,7 +287,7 @@ namespace LanlaNia.BackupRestore {
 				// note the errors not to break retrieving other records
 				bool hasError = false;
 				// save row identifier
-				var rowId = skipRowIds ? 0 : Convert.ToInt32(row["@row.id"], CultureInfo.InvariantCulture);
+				var rowId = row.TryGetValue("@row.id", out var id) ? Convert.ToInt32(id, CultureInfo.InvariantCulture) : 0;
 				values[0] = rowId;
 				for (var i = 0; i < schema.Length; i++) {
 					var column = schema[i];

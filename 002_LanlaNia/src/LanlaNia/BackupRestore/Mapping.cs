@@ -75,7 +75,7 @@ namespace LanlaNia.BackupRestore {
 
       internal void Write(TextWriter output) {
         // Tables without column definitions are not written at all.
-        if(Columns!=null) {
+        if(Columns!=null && Columns.Length!=0) {
           output.Write(File);
           output.Write(" -> ");
           output.Write(Database);

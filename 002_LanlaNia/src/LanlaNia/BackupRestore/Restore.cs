@@ -381,8 +381,10 @@ namespace LanlaNia.BackupRestore {
         }
         foreach (Mapping.Column explicitMapping in columnMap.Skip(1)) {
           int found = newMap.FindIndex(x => x.File == explicitMapping.File);
-          if (found < 0)
-            newMap.Add(explicitMapping);
+          if (found < 0) {
+            if (!string.IsNullOrEmpty(explicitMapping.Database))
+              newMap.Add(explicitMapping);
+          }
           else if (string.IsNullOrEmpty(explicitMapping.Database))
             newMap.RemoveAt(found);
           else
