@@ -17,5 +17,6 @@ public class HelpTests
         Assert.Equal(0, code);
         var csv = output.IndexOf("CSV Options:");
         Assert.True(output.IndexOf("--folder") < csv && csv < output.IndexOf("--delimiter"), output);
+        Assert.DoesNotContain("--debug", output);
     }
 }

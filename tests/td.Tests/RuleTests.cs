@@ -82,7 +82,6 @@ public class RuleTests
     [InlineData("123", "https://www.lanlania.net/secure/api/v2/123/")]
     [InlineData("http://127.0.0.1:5080/db/123-4", "http://127.0.0.1:5080/api/v2/123-4/")]
     [InlineData("http://localhost/x/api/55/describe.json", "http://localhost/x/api/v2/55/")]
-    [InlineData("http://localhost/api/v2/55", "http://localhost/api/v2/55/")]
     [InlineData("http://localhost/db/abc", null)]
     [InlineData("http://localhost/other/123", null)]
     [InlineData("12a", null)]

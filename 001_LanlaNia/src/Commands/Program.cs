@@ -52,7 +52,7 @@ namespace LanlaNia.Commands
                                 .Select(o => context.HelpBuilder.GetTwoColumnRow(o, context))
                                 .ToList();
                             var theCsv = context.Command.Options
-                                .SkipWhile(o => !o.HasAlias("--delimiter"))
+                                .SkipWhile(o => !o.HasAlias("--delimiter")).Where(o => !o.IsHidden)
                                 .Select(o => context.HelpBuilder.GetTwoColumnRow(o, context))
                                 .ToList();
                             // Commands without a --delimiter option keep the default help layout.
