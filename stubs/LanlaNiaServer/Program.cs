@@ -22,9 +22,8 @@ app.Map("{**path}", async (HttpContext context) =>
     {
         // the client escapes names twice ("a/b" arrives as "a%252Fb"), so the raw path is read here
         var segments = context.Features.Get<IHttpRequestFeature>()!.RawTarget.Split('?')[0].Split('/');
-        var at = Array.FindIndex(segments, s => s.Equals("api", StringComparison.OrdinalIgnoreCase));
-        while (at >= 0 && !(at + 2 < segments.Length && segments[at + 1].Equals("v2", StringComparison.OrdinalIgnoreCase)))
-            at = Array.FindIndex(segments, at + 1, s => s.Equals("api", StringComparison.OrdinalIgnoreCase));
+        var at = Enumerable.Range(0, Math.Max(segments.Length - 2, 0)).FirstOrDefault(i =>
+            segments[i].Equals("api", StringComparison.OrdinalIgnoreCase) && segments[i + 1].Equals("v2", StringComparison.OrdinalIgnoreCase), -1);
         if (at < 0)
             throw new ServiceException(404, "Not found");
         if (segments[at + 2] != store.Id)
