@@ -1,3 +1,4 @@
+using System.Text;
 using Xunit;
 
 namespace LanlaNia.Tests;
@@ -141,11 +142,12 @@ public sealed class CommandTests : IDisposable
         var program = Directory.CreateDirectory(Work("program")).FullName;
         foreach (var file in Directory.GetFiles(Td.Folder))
             File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
-        File.WriteAllText(Path.Combine(program, "td.config.yml"), "delimiter: \",\"\nfolder: fromconfig\ntable: Order\n");
+        File.WriteAllText(Path.Combine(program, "td.config.yml"), "delimiter: \",\"\nfolder: fromconfig\ntable: Order\nencoding: utf-16\n");
 
         var (code, output) = Td.RunIn(program, work, ["backup", .. Login]);
         Assert.True(code == 0, output);
         Assert.Equal(["@row.id,Id,Item", "1,1,Chair"], File.ReadAllLines(Work("fromconfig/Order.csv")));
+        Assert.Equal(Encoding.Unicode.GetPreamble(), File.ReadAllBytes(Work("fromconfig/Order.csv"))[..2]);
     }
 
     [Theory]

@@ -151,7 +151,8 @@ internal static class CommandUtilities {
 			: delimiter[0];
 		settings.CsvSettings.QuoteChar =	result.GetValueForOption(quoteOption);
 		settings.CsvSettings.LineBreakForm =	(LineBreakForm)result.GetValueForOption(lineBreakOption);
-		settings.CsvSettings.Encoding =		result.GetValueForOption(encodingOption);
+		// An omitted encoding option has no value and keeps the configured encoding.
+		settings.CsvSettings.Encoding =		result.GetValueForOption(encodingOption) ?? settings.CsvSettings.Encoding;
 		// A null culture falls back to the culture of the current thread.
 		settings.Culture =					result.GetValueForOption(cultureOption) ?? CultureInfo.CurrentCulture;
 	}

@@ -543,8 +543,9 @@ class ExportCommand
                 {
                     // Only the first error is kept, but every missing column is reported before
                     // the single throw below.
-                    exception ??= new SettingsErrorException($"Table {tableName}, column {columns[i].Key} not found");
-                    ProgressUtils.Error(settings.Progress, Progress.Stage.TableSchema, tableName, exception);
+                    var error = new SettingsErrorException($"Table {tableName}, column {columns[i].Key} not found");
+                    exception ??= error;
+                    ProgressUtils.Error(settings.Progress, Progress.Stage.TableSchema, tableName, error);
                 }
                 else
                 {
