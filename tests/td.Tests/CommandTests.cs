@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -37,11 +39,13 @@ public sealed class CommandTests : IDisposable
         Assert.Equal("Contract of Alice Smith\n", File.ReadAllText(Work("bak/files/r1c5-contract-R1.txt")));
         Assert.Equal(["@row.id\tId\tItem", "1\t1\tChair"], File.ReadAllLines(Work("bak/Order.csv")));
 
-        File.WriteAllText(Work("change.csv"), "Id,Name\r\n2,Bob Changed\r\n");
+        File.WriteAllText(Work("new.txt"), "New contract");
+        File.WriteAllText(Work("change.csv"), "Id,Name,Contract\r\n1,Alice Smith,new.txt\r\n2,Bob Changed,\r\n");
         Assert.Equal(0, Run(["import", .. Login, "-t", "Customer", "-f", "change.csv", "-d", ","]).Code);
         (code, output) = Run(["backup", .. Login, "-f", "bak", "-v"]);
         Assert.True(code == 0, output);
-        Assert.Contains("0 records deleted, 2 records intact", output);
+        Assert.Contains("0 records deleted, 1 records intact", output);
+        Assert.Equal([Work("bak/files/r1c5-new-R2.txt")], Directory.GetFiles(Work("bak/files")));
         customers = File.ReadAllLines(Work("bak/Customer.csv"));
         Assert.Equal(4, customers.Length);
         Assert.Contains(customers, line => line.StartsWith("1\t1\tAlice Smith\t"));
@@ -81,15 +85,25 @@ public sealed class CommandTests : IDisposable
     public void ImportMapsFileColumnsUploadsFilesAndListsBadRows()
     {
         File.WriteAllText(Work("note.txt"), "a note");
-        File.WriteAllText(Work("in.csv"), "Who,Cost,File,Extra\r\nDan,7.5,note.txt,x\r\nEve,lots,,y\r\n");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var unreachable = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/gone.txt";
+        listener.Stop();
+        File.WriteAllText(Work("in.csv"), $"Who,Cost,File,Extra\r\nDan,7.5,note.txt,x\r\nEve,lots,,y\r\nGus,1,{unreachable},z\r\n");
 
         var (code, output) = Run(["import", .. Login, "-t", "Customer", "-f", "in.csv", "-d", ",", "-c", "Who=Name", "Cost=Amount", "File=Contract"]);
         Assert.True(code == 3, output);
-        Assert.Equal(["Who,Cost,File,Extra", "Eve,lots,,y,\"\"\"Cost\"\": failed to convert \"\"lots\"\" to Numeric\""], File.ReadAllLines(Work("in.errors.csv")));
+        var errors = File.ReadAllLines(Work("in.errors.csv"));
+        Assert.Equal(["Who,Cost,File,Extra", "Eve,lots,,y,\"\"\"Cost\"\": failed to convert \"\"lots\"\" to Numeric\""], errors[..2]);
+        Assert.StartsWith($"Gus,1,{unreachable},z,\"\"\"File\"\": failed to fetch, ", errors[2]);
 
         Assert.Equal(0, Run(["export", .. Login, "-t", "Customer", "-f", "out/dan.csv", "-c", "Name", "Amount", "Contract", "-F", "[Name] = \"Dan\"", "-d", ","]).Code);
         Assert.Equal(["Name,Amount,Contract", "Dan,7.5,./files/r4c5-note-R1.txt"], File.ReadAllLines(Work("out/dan.csv")));
         Assert.Equal("a note", File.ReadAllText(Work("out/files/r4c5-note-R1.txt")));
+
+        (code, output) = Run(["import", .. Login, "-t", "Nope", "-f", "in.csv", "-d", ","]);
+        Assert.True(code == 3, output);
+        Assert.Contains("errors were written to \"in.errors.csv\"", output);
     }
 
     [Fact]

@@ -16,15 +16,15 @@ public class RuleTests
         using (var writer = new CsvWriter(text, new CsvSettings { ColumnDelimiter = ',', QuoteChar = '"' }, CultureInfo.InvariantCulture))
         {
             writer.WriteRecord("a\"b", "x,y", "l1\nl2", "plain");
-            writer.WriteRecord("2", null, "z");
+            writer.WriteRecord("2", null, " z\t");
         }
-        Assert.Equal("\"a\"\"b\",\"x,y\",\"l1\r\nl2\",plain\r\n2,,z\r\n", text.ToString());
+        Assert.Equal("\"a\"\"b\",\"x,y\",\"l1\r\nl2\",plain\r\n2,,\" z\t\"\r\n", text.ToString());
 
         using var reader = new CsvReader(new StringReader(text.ToString()));
         Assert.True(reader.Read());
         Assert.Equal(new[] { "a\"b", "x,y", "l1\r\nl2", "plain" }, reader.GetRecord());
         Assert.True(reader.Read());
-        Assert.Equal(new[] { "2", "", "z" }, reader.GetRecord());
+        Assert.Equal(new[] { "2", "", " z\t" }, reader.GetRecord());
         Assert.False(reader.Read());
     }
 
@@ -50,6 +50,20 @@ public class RuleTests
 
         using var refusing = new CsvReader(new StringReader("a\u0001b"), new CsvSettings { ColumnDelimiter = '\t' });
         Assert.Throws<LanlaNia.BackupRestore.FileFormatException>(() => refusing.Read());
+    }
+
+    [Fact]
+    public void ReplaceDataFileKeepsTheTargetWhenTheReplacementIsMissing()
+    {
+        var folder = Directory.CreateTempSubdirectory("td-rules-").FullName;
+        var target = Path.Combine(folder, "data.csv");
+        File.WriteAllText(target, "kept");
+
+        Assert.ThrowsAny<IOException>(() => Utilities.ReplaceDataFile(Path.Combine(folder, "missing.csv"), target));
+
+        Assert.Equal("kept", File.ReadAllText(target));
+        Assert.Equal(new[] { target }, Directory.GetFiles(folder));
+        Directory.Delete(folder, true);
     }
 
     [Fact]

@@ -303,6 +303,10 @@ namespace LanlaNia.BackupRestore {
 						var fileName = BuildFileName(rowId, column.Id, value as string);
 						var filePath = Path.Combine(filesDir, fileName);
 						var relativePath = Path.Combine(".", "files", fileName);
+						// On Windows the stored reference uses forward slashes, so the CSV
+						// holds the same path form on every platform.
+						if (Path.DirectorySeparatorChar == '\\' && Path.AltDirectorySeparatorChar == '/')
+							relativePath = relativePath.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 						// The file name carries the row, column and version, so an existing file
 						// is taken to be the current attachment and is not downloaded again.
 						if (debugFlags.HasFlag(DebugFlags.SkipFiles) || File.Exists(filePath)) {
@@ -326,13 +330,9 @@ namespace LanlaNia.BackupRestore {
 								await content.CopyToAsync(fileStream).ConfigureAwait(false);
 							File.SetLastWriteTimeUtc(tempFile, content.Headers.LastModified.GetValueOrDefault(DateTime.Now).UtcDateTime);
 							File.Move(tempFile, filePath);
-							// On Windows the stored reference uses forward slashes, so the CSV
-							// holds the same path form on every platform.
-							if (Path.DirectorySeparatorChar == '\\' && Path.AltDirectorySeparatorChar == '/')
-								relativePath = relativePath.Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 							value = relativePath;
 						} catch (Exception ex) {
-							Utilities.DeleteFiles(filePath);
+							Utilities.DeleteFiles(tempFile);
 							hasError = true;
 							if (ex is AggregateException)
 								ex = ex.InnerException;
@@ -519,7 +519,7 @@ namespace LanlaNia.BackupRestore {
 				// The dash after the column id keeps, for example, r1c2- from also matching files
 				// of column 23.
 				foreach (var file in Directory.GetFiles(filesDir, string.Format(CultureInfo.InvariantCulture, "r{0}c{1}-*", rowId, columnId), SearchOption.TopDirectoryOnly))
-					filesToRemove.Add(Path.Combine(filesDir, file));
+					filesToRemove.Add(file);
 			}
 		}
 

@@ -152,7 +152,7 @@ namespace LanlaNia.BackupRestore {
           delimiter= ch;
 
           // NOTE: add the last empty column
-          if(IsEOL(ch= ReadChar()))
+          if(IsEOL(ch= ReadChar()) || IsEOF(ch))
             AddField();
         }
 

@@ -122,7 +122,9 @@ namespace LanlaNia.BackupRestore {
         }
 
         bool escape= false;
-        if(value.IndexOfAny(delimiters)!=-1) {
+        // Leading or trailing spaces and tabs are quoted too, because the reader trims them from
+        // unquoted values.
+        if(value.IndexOfAny(delimiters)!=-1 || value.Trim(' ', '\t').Length!=value.Length) {
           escape= true;
           writer.Write(quoteChar);
           // Quotes are doubled and line breaks unified only for quoted values. Unquoted values
@@ -140,11 +142,11 @@ namespace LanlaNia.BackupRestore {
 
     public void Write(DateTime dt) {
       // Midnight values are written as a short date only. Values on day 0001-01-01 are written as
-      // a short time only.
+      // a time only, with its seconds.
       if(dt.TimeOfDay.Ticks==0L)
         Write(dt.ToString("d", formatProvider));
       else if(dt.Date.Ticks==0L)
-        Write(dt.ToString("t", formatProvider));
+        Write(dt.ToString("T", formatProvider));
       else
         Write(dt.ToString(formatProvider));
     }

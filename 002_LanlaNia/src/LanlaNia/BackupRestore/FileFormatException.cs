@@ -6,7 +6,7 @@ namespace LanlaNia.BackupRestore {
     /// <summary>Constructs the exception for the specified invalid character.</summary>
     /// <param name="ch">The invalid character.</param>
     public FileFormatException(char ch)
-      : base(string.Format("Invalid character U+{0:X4} found in CSV file", System.Convert.ToInt16(ch))) {
+      : base(string.Format("Invalid character U+{0:X4} found in CSV file", System.Convert.ToInt32(ch))) {
     }
   }
 }

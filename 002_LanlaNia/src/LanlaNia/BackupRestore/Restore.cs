@@ -197,7 +197,15 @@ namespace LanlaNia.BackupRestore {
               if (Uri.TryCreate(value, UriKind.Absolute, out Uri uri) && uri.Scheme.StartsWith("http", StringComparison.OrdinalIgnoreCase)) {
                 using HttpClient http = new HttpClient();
                 ProgressUtils.Progress(progress, "Downloading from {0}", value);
-                HttpResponseMessage response = await http.GetAsync(uri, progress.GetCancellationToken()).ConfigureAwait(false);
+                HttpResponseMessage response;
+                try {
+                  response = await http.GetAsync(uri, progress.GetCancellationToken()).ConfigureAwait(false);
+                }
+                catch (HttpRequestException e) {
+                  // A network error rejects this row only, like an error status below.
+                  errorMessage = $"\"{column.File}\": failed to fetch, {e.Message}";
+                  break;
+                }
                 if (response.IsSuccessStatusCode) {
                   string? tempPath = null;
                   try {
@@ -245,16 +253,20 @@ namespace LanlaNia.BackupRestore {
             }
             ProgressUtils.Progress(progress, "");
 
-            if (errorMessage is not null)
+            if (errorMessage is not null) {
               warn |= ReportBadRow(errorWriter, lineNumber, data, new InvalidDataException(errorMessage), progress);
+              Utilities.DeleteFiles(files.Where(f => f.TempFile).Select(f => f.Path));
+            }
             else {
               string dataString = JsonSerializer.Serialize(record, BackupRestoreJsonSerializerContext.RestApiDefault.DictionaryStringObject);
               Int64 batchItemSize = dataString.Length + filesSize;
               // A row larger than the whole limit could never fit in any batch, so it is rejected
               // on its own rather than sent alone. Its size counts the serialized JSON length plus
               // the attachment lengths, where a file already known to the server counts as 256.
-              if (batchItemSize > MaxUploadBatchSize)
+              if (batchItemSize > MaxUploadBatchSize) {
                 warn |= ReportBadRow(errorWriter, lineNumber, data, new InvalidDataException($"Row size {batchItemSize} exceeds maximum of {MaxUploadBatchSize} bytes"), progress);
+                Utilities.DeleteFiles(files.Where(f => f.TempFile).Select(f => f.Path));
+              }
               else {
                 // A batch is flushed before this row is added once it already holds 500 rows or
                 // adding the row would pass the byte limit. Example: limit 1000, batch 900, row
@@ -303,6 +315,8 @@ namespace LanlaNia.BackupRestore {
       catch (Exception ex) {
         if (ex is AggregateException)
           ex = ex.InnerException;
+        // A failed table is never reported as restored, even when processing goes on.
+        warn = true;
         if (ProgressUtils.Error(progress, Progress.Stage.Table, table, ex))
           throw new RestoreException(ex);
       }

@@ -60,8 +60,8 @@ namespace LanlaNia.BackupRestore
                 string replacementbackup = Path.Combine(Path.GetDirectoryName(target), Guid.NewGuid().ToString("N") + ".csv");
                 try
                 {
-                    // Creates the backup file beforehand so the revert path has a file to restore
-                    // from.
+                    // Creates the backup file beforehand; File.Replace overwrites it with the old
+                    // target.
                     using (File.OpenWrite(replacementbackup)) { }
                     // Move file into place
                     File.Replace(replacement, target, replacementbackup);
@@ -70,10 +70,13 @@ namespace LanlaNia.BackupRestore
                 }
                 catch (IOException)
                 {
-                    // revert replacement
-                    File.Replace(replacementbackup, target, null);
-                    // Rethrows after restoring the old target so the caller still sees the
-                    // original IO error.
+                    // revert replacement: only a target moved away to the backup name is put
+                    // back; an intact target is kept and the unused backup file deleted.
+                    if (File.Exists(target))
+                        DeleteFiles(replacementbackup);
+                    else
+                        File.Move(replacementbackup, target);
+                    // Rethrows so the caller still sees the original IO error.
                     throw;
                 }
             }

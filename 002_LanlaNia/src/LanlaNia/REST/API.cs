@@ -102,8 +102,11 @@ public class API: IDisposable
     if ( client is null )
       throw new ObjectDisposedException( "API Client is already disposed" );
     string url = EncodeUriPath( table ) + "/" + EncodeUriPath( column ) + "/attachment?id=" + id.ToString();
-    HttpResponseMessage response = ( await client.GetAsync( url, token ) ).EnsureSuccessStatusCode();
-    return response;
+    HttpResponseMessage response = await client.GetAsync( url, token );
+    // A failure status is not handed to the caller, so the response is disposed here.
+    if ( !response.IsSuccessStatusCode )
+      response.Dispose();
+    return response.EnsureSuccessStatusCode();
   }
 
   public Task<IEnumerable<UpsertStatus>> UpsertAsync( string table, HttpContent content,
