@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -85,10 +83,7 @@ public sealed class CommandTests : IDisposable
     public void ImportMapsFileColumnsUploadsFilesAndListsBadRows()
     {
         File.WriteAllText(Work("note.txt"), "a note");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var unreachable = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/gone.txt";
-        listener.Stop();
+        var unreachable = $"http://127.0.0.1:{StandInServer.FreePort()}/gone.txt";
         File.WriteAllText(Work("in.csv"), $"Who,Cost,File,Extra\r\nDan,7.5,note.txt,x\r\nEve,lots,,y\r\nGus,1,{unreachable},z\r\n");
 
         var (code, output) = Run(["import", .. Login, "-t", "Customer", "-f", "in.csv", "-d", ",", "-c", "Who=Name", "Cost=Amount", "File=Contract"]);

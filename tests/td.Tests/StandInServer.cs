@@ -15,10 +15,7 @@ sealed class StandInServer : IDisposable
 
     public StandInServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
 
         // built beside the tests: stubs/LanlaNiaServer/bin/<configuration>/<framework>
         var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
@@ -41,6 +38,16 @@ sealed class StandInServer : IDisposable
                 Thread.Sleep(100);
             }
         }
+    }
+
+    /// <summary>A 127.0.0.1 port that nothing listens on at the moment</summary>
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public void Dispose()
