@@ -531,8 +531,7 @@ class ExportCommand
         if (columns is { Length: > 0 })
         {
             var newColumns = new LanlaNia.REST.Table.Column[columns.Length];
-            var aliases = new string[columns.Length];
-            var filter = new string[columns.Length];
+            var headers = new string[columns.Length];
             Exception exception = null;
             for (var i = 0; i < columns.Length; i++)
             {
@@ -550,9 +549,8 @@ class ExportCommand
                 else
                 {
                     newColumns[i] = column;
-                    aliases[i] = column.Alias; 
                     // The requested alias becomes the CSV header for this column.
-                    filter[i] = columns[i].Value;
+                    headers[i] = columns[i].Value;
                 }
             }
 
@@ -563,7 +561,7 @@ class ExportCommand
 
             columnSchema = newColumns;
             // Header names now come from the requested aliases, not from the schema names.
-            columnNames = filter;
+            columnNames = headers;
         }
     }
 }

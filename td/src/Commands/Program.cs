@@ -17,7 +17,7 @@ namespace LanlaNia.Commands
             try
             {
                 // The code-pages provider must be registered before any parsing, so that
-                // --encoding can name legacy code pages that .NET 8 does not provide by default.
+                // --encoding can name legacy code pages that .NET does not provide by default.
                 Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 // The banner is skipped for "export", most likely so that export output written to
                 // stdout stays pure CSV.
@@ -51,12 +51,12 @@ namespace LanlaNia.Commands
                                 .TakeWhile(o => !o.HasAlias("--delimiter"))
                                 .Select(o => context.HelpBuilder.GetTwoColumnRow(o, context))
                                 .ToList();
-                            var theCsv = context.Command.Options
+                            var csvRows = context.Command.Options
                                 .SkipWhile(o => !o.HasAlias("--delimiter")).Where(o => !o.IsHidden)
                                 .Select(o => context.HelpBuilder.GetTwoColumnRow(o, context))
                                 .ToList();
                             // Commands without a --delimiter option keep the default help layout.
-                            if (theCsv.Count == 0)
+                            if (csvRows.Count == 0)
                                 return layout;
 
                             layout[index] = c =>
@@ -65,7 +65,7 @@ namespace LanlaNia.Commands
                                 c.HelpBuilder.WriteColumns(preCsv, c);
                                 c.Output.WriteLine("");
                                 c.Output.WriteLine("CSV Options:");
-                                c.HelpBuilder.WriteColumns(theCsv, c);
+                                c.HelpBuilder.WriteColumns(csvRows, c);
                             };
                             return layout;
                         }))

@@ -246,7 +246,7 @@ namespace LanlaNia.BackupRestore {
 						foreach (var column in FilterAttachments(schema))
 							AddAttachmentsToDelete(filesToRemove, filesDir, rowId, column.Id);
 						skippedRows++;
-					} else if (DateTimeOffset.TryParse(reader[modColumnIndex], out var mod2) && StripMilliseconds(mod) == StripMilliseconds(mod2)) {
+					} else if (DateTimeOffset.TryParse(reader[modColumnIndex], out var fileMod) && StripMilliseconds(mod) == StripMilliseconds(fileMod)) {
 						// an unchanged record to be kept
 						writer.WriteRecord(reader.GetRecord());
 						// Removing the id marks the record as already present, so

@@ -13,7 +13,7 @@ namespace LanlaNia.BackupRestore {
   public delegate void TableProgressDelegate(int countFrom, int countTo, string tableName);
 
   /// <summary>Delegate called with progress indicator values for records.</summary>
-  public delegate void RecordProgressDelegate(int tableOfCount, int countFrom, int countTo);
+  public delegate void RecordProgressDelegate(int blockStart, int blockLength, int totalRecords);
 
   /// <summary>Delegate called with error description. Returns <c>true</c> if the operation can continue.</summary>
   public delegate bool ErrorDelegate(Progress.Stage stage, string name, Exception ex);
@@ -80,12 +80,12 @@ namespace LanlaNia.BackupRestore {
 
     /// <summary>Invokes the <c>OnRecordProgress</c> event, if assigned.</summary>
     /// <param name="po">This object.</param>
-    /// <param name="ofTable">Current table counter.</param>
-    /// <param name="from">Current counter value.</param>
-    /// <param name="to">Maximum counter value.</param>
-    public static void RecordProgress(this Progress po, int ofTable, int from, int to = 0) {
+    /// <param name="blockStart">Index of the first record of the current block.</param>
+    /// <param name="blockLength">Number of records in the current block.</param>
+    /// <param name="totalRecords">Number of all records, 0 if not known.</param>
+    public static void RecordProgress(this Progress po, int blockStart, int blockLength, int totalRecords = 0) {
       if(po!=null) {
-        po.OnRecordProgress?.Invoke(ofTable, from, to);
+        po.OnRecordProgress?.Invoke(blockStart, blockLength, totalRecords);
       }
     }
 

@@ -166,40 +166,40 @@ namespace LanlaNia.BackupRestore
                     }
                     break;
                 case REST.ColumnType.Date:
-                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset value2))
+                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset date))
                     {
                         // Keeps only the calendar date; the offset and time are dropped.
-                        value = value2.Date;
+                        value = date.Date;
                         return true;
                     }
                     break;
                 case REST.ColumnType.Time:
-                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset value3))
+                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset time))
                     {
-                        value = value3.TimeOfDay;
+                        value = time.TimeOfDay;
                         return true;
                     }
                     break;
                 case REST.ColumnType.Timestamp:
-                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset value4))
+                    if (DateTimeOffset.TryParse(data, culture, DateTimeStyles.None, out DateTimeOffset timestamp))
                     {
-                        value = value4;
+                        value = timestamp;
                         return true;
                     }
                     break;
                 case REST.ColumnType.Duration:
                     // Durations are parsed with the current culture, not the configured one, and
                     // passed on as invariant "c" text.
-                    if (TimeSpan.TryParse(data, out TimeSpan value5))
+                    if (TimeSpan.TryParse(data, out TimeSpan duration))
                     {
-                        value = value5.ToString();
+                        value = duration.ToString();
                         return true;
                     }
                     break;
                 case REST.ColumnType.Numeric:
-                    if (Decimal.TryParse(data, NumberStyles.Number, culture, out decimal value7))
+                    if (Decimal.TryParse(data, NumberStyles.Number, culture, out decimal number))
                     {
-                        value = value7;
+                        value = number;
                         return true;
                     }
                     break;
