@@ -98,7 +98,7 @@ internal class BackupCommand {
 			Backup.VerifyBackupFolder(settings);
 
 			settings.Tables = context.ParseResult.GetValueForOption(tablesOption) ?? Array.Empty<string>();
-			settings.ExcludeTables = context.ParseResult.GetValueForOption(excludeOption) ?? Array.Empty<string>();;
+			settings.ExcludeTables = context.ParseResult.GetValueForOption(excludeOption) ?? Array.Empty<string>();
 			settings.Verbose =			context.ParseResult.GetValueForOption(verboseOption);
 			settings.BreakOnFirstError = context.ParseResult.GetValueForOption(breakOption);
 

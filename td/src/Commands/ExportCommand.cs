@@ -153,7 +153,7 @@ class ExportCommand
 
             // The verbose default comes from the loaded configuration; the command line overrides
             // it.
-            settings.Verbose = context.ParseResult.GetValueForOption(verboseOption!);
+            settings.Verbose = context.ParseResult.GetValueForOption(verboseOption);
             // Lets Ctrl+C cancel the REST calls.
             settings.Progress.CancellationToken = context.GetCancellationToken();
             return DoExport(filePath, table, view, columns, exclude, where, sort, settings);

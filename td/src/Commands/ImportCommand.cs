@@ -30,8 +30,7 @@ namespace LanlaNia.Commands
                 Description = "path to CSV file."
             }.LegalFilePathsOnly();
             Option<string> tableOption = new Option<string>(
-                new[] { "-t", "--table" },
-                (string)null)
+                new[] { "-t", "--table" })
             {
                 IsRequired = true,
                 Description = "table to restore data to.",
@@ -48,8 +47,7 @@ namespace LanlaNia.Commands
                 AllowMultipleArgumentsPerToken = true
             };
             Option<string[]> excludeOption = new Option<string[]>(
-               new[] { "-X", "--exclude" },
-               (string)null)
+               new[] { "-X", "--exclude" })
             {
                 Description = "the name of the column in file to exclude",
                 Arity = ArgumentArity.ZeroOrMore,

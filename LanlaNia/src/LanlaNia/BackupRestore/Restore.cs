@@ -140,7 +140,6 @@ namespace LanlaNia.BackupRestore {
       CultureInfo? culture,
       Int32 uploadBatchSize,
       Progress? progress = null) {
-      Int32 MaxUploadBatchSize = uploadBatchSize;
       bool warn = false;
       try {
         using CsvReader csvReader = new CsvReader(fileReader, csvSettings);
@@ -151,7 +150,7 @@ namespace LanlaNia.BackupRestore {
           Mapping.Column?[] columnIndex = VerifyAndBuildColumnIndex(columnMap, dataHeader, tableDescription);
 
           using CsvWriter errorWriter = new CsvWriter(errorFileWriter, csvSettings, null);
-          errorWriter.WriteRecord((object[])dataHeader);
+          errorWriter.WriteRecord(dataHeader);
 
           Int32 pendingCount = 0, totalCount = 0;
           Int64 batchSize = 0;
@@ -263,20 +262,18 @@ namespace LanlaNia.BackupRestore {
               // A row larger than the whole limit could never fit in any batch, so it is rejected
               // on its own rather than sent alone. Its size counts the serialized JSON length plus
               // the attachment lengths, where a file already known to the server counts as 256.
-              if (batchItemSize > MaxUploadBatchSize) {
-                warn |= ReportBadRow(errorWriter, lineNumber, data, new InvalidDataException($"Row size {batchItemSize} exceeds maximum of {MaxUploadBatchSize} bytes"), progress);
+              if (batchItemSize > uploadBatchSize) {
+                warn |= ReportBadRow(errorWriter, lineNumber, data, new InvalidDataException($"Row size {batchItemSize} exceeds maximum of {uploadBatchSize} bytes"), progress);
                 Utilities.DeleteFiles(files.Where(f => f.TempFile).Select(f => f.Path));
               }
               else {
                 // A batch is flushed before this row is added once it already holds 500 rows or
                 // adding the row would pass the byte limit. Example: limit 1000, batch 900, row
                 // 200 gives a flush, then the row starts the next batch with batchSize 200.
-                if (pendingCount >= 500 || batchSize + batchItemSize > MaxUploadBatchSize) {
+                if (pendingCount >= 500 || batchSize + batchItemSize > uploadBatchSize) {
                   ProgressUtils.RecordProgress(progress, totalCount, pendingCount);
-                  // The earlier warning state is captured first so a clean upload can't clear a
-                  // warning raised by an earlier bad row.
-                  bool uploadFailed = warn;
-                  warn = uploadFailed | await UpsertPendingRecordsAsync(api, table, dataBuffer, fileBuffer, csvBuffer, errorWriter, progress).ConfigureAwait(false);
+                  // |= keeps a warning raised by an earlier bad row when the upload is clean.
+                  warn |= await UpsertPendingRecordsAsync(api, table, dataBuffer, fileBuffer, csvBuffer, errorWriter, progress).ConfigureAwait(false);
                   // Temporary downloads are deleted only after their batch has been sent, because
                   // the multipart content streams them from disk during the upload.
                   Utilities.DeleteFiles(fileBuffer.Where(f => f.TempFile).Select(f => f.Path));
@@ -302,10 +299,9 @@ namespace LanlaNia.BackupRestore {
           }
 
           ProgressUtils.RecordProgress(progress, totalCount, pendingCount);
-          bool lastUploadFailed = warn;
           // The last partial batch is flushed after the loop. With no pending rows the upsert call
           // sends nothing and returns false.
-          warn = lastUploadFailed | await UpsertPendingRecordsAsync(api, table, dataBuffer!, fileBuffer!, csvBuffer!, errorWriter, progress).ConfigureAwait(false);
+          warn |= await UpsertPendingRecordsAsync(api, table, dataBuffer, fileBuffer, csvBuffer, errorWriter, progress).ConfigureAwait(false);
           Utilities.DeleteFiles(fileBuffer.Where(f => f.TempFile).Select(f => f.Path));
         }
       }
