@@ -144,7 +144,7 @@ internal class BackupCommand {
 				settings.Progress.Error(Progress.Stage.Table, null, e);
 			}
 			// Exit code 3 means at least one error was reported, even when the run finished.
-			return progress.HasErrors ? 3 : 0;
+			return progress.HasErrors ? (int)ExitCode.UnexpectedException : (int)ExitCode.OK;
 		} catch(Exception) {
 			throw;
 		}

@@ -445,7 +445,7 @@ class ExportCommand
         }
 
         // Exit code 3 when any error was recorded, 0 otherwise.
-        return progress.HasErrors ? 3 : 0;
+        return progress.HasErrors ? (int)ExitCode.UnexpectedException : (int)ExitCode.OK;
     }
 
     private static string RemoveGroupSuffix(string column)
