@@ -19,11 +19,11 @@ public class API: IDisposable
     // of being appended.
     if ( url.AbsolutePath.EndsWith( "/" ) is not true )
       url = new Uri( url + "/" );
-    bool tokenIsToken = Guid.TryParseExact( token, "N", out _ ) && string.IsNullOrEmpty( password );
+    bool isApiToken = Guid.TryParseExact( token, "N", out _ ) && string.IsNullOrEmpty( password );
     client =
       new HttpClient( handler ?? new HttpClientHandler() { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate },
         handler == null ) { BaseAddress = url };
-    client.DefaultRequestHeaders.Authorization = tokenIsToken ? new AuthenticationHeaderValue( "Bearer", token ) :
+    client.DefaultRequestHeaders.Authorization = isApiToken ? new AuthenticationHeaderValue( "Bearer", token ) :
       new AuthenticationHeaderValue( "Basic", Convert.ToBase64String( Encoding.UTF8.GetBytes( $"{token}:{password}" ) ) );
   }
 
