@@ -141,7 +141,7 @@ namespace LanlaNia.BackupRestore {
 			var dirName = Path.GetDirectoryName(dataFile);
 			var filesDir = Path.Combine(dirName, "files");
 			var tempFile = Path.Combine(dirName, "_temp_" + Path.GetRandomFileName());
-			string tempFile2 = null;
+			string? tempFile2 = null;
 			try {
 				// retrieve current ids and modified datestamps
 				ProgressUtils.Progress(progress, "Querying record list");
