@@ -385,7 +385,7 @@ class ExportCommand
                 int count, offset = 0;
                 do
                 {
-                    ProgressUtils.RecordProgress(settings.Progress, offset, offset + 500,
+                    ProgressUtils.RecordProgress(settings.Progress, offset, 500,
                         0);
 
                     var rows = await apiClient.SelectAsync(table, view, columnAliases, where, sort, 500, offset);
